@@ -1,0 +1,42 @@
+using KeyVault;
+using Microsoft.AspNetCore.Builder;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+
+namespace Security.Tests;
+
+/// <summary>Runs the Key Vault stand-in on a free localhost port, serving a signing and an encryption certificate made here.</summary>
+public sealed class KeyVaultFixture : IAsyncLifetime
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+    private WebApplication? _server;
+
+    public string Uri { get; private set; } = string.Empty;
+
+    public async Task InitializeAsync()
+    {
+        foreach (var (name, usage) in new[] { ("oidc-signing", X509KeyUsageFlags.DigitalSignature), ("oidc-encryption", X509KeyUsageFlags.KeyEncipherment) })
+        {
+            using var key = RSA.Create(2048);
+            var request = new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(usage, false));
+            using var certificate = request.CreateSelfSigned(DateTimeOffset.Now, DateTimeOffset.Now.AddDays(1));
+            File.WriteAllText(Path.Combine(_folder, name), Convert.ToBase64String(certificate.Export(X509ContentType.Pkcs12, string.Empty)));
+        }
+
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Uri = $"https://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        _server = KeyVaultServer.Build(["--urls", Uri, "--SecretsFolder", _folder]);
+        await _server.StartAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _server!.DisposeAsync();
+        Directory.Delete(_folder, true);
+    }
+}
