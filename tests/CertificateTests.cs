@@ -3,13 +3,14 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Security.Tests;
 
-public class CertificateTests(KeyVaultFixture keyVault) : IClassFixture<KeyVaultFixture>
+[Collection(nameof(Hosts))]
+public class CertificateTests(Hosts hosts)
 {
     [Fact]
     public void GetCertificates_ReadsBothSecretsFromTheVault_WithTheirKeys()
     {
         var certificates = new ConfigurationBuilder()
-            .AddInMemoryCollection([new("episerver:KeyVaultUri", keyVault.Uri)]).Build()
+            .AddInMemoryCollection([new("episerver:KeyVaultUri", hosts.KeyVaultUri)]).Build()
             .GetCertificates();
 
         Assert.Equal("CN=oidc-signing", certificates.SigningCertificate!.Subject);

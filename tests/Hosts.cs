@@ -1,5 +1,9 @@
-using KeyVault;
+extern alias KeyVaultStandIn;
+
+using KeyVaultStandIn::KeyVault;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -7,13 +11,18 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Security.Tests;
 
-/// <summary>Runs the Key Vault stand-in on a free localhost port, serving a signing and an encryption certificate made here.</summary>
-public sealed class KeyVaultFixture : IAsyncLifetime
+/// <summary>
+/// Runs the Key Vault stand-in on a free localhost port, serving a signing and an encryption
+/// certificate made here, and the example host, which loads them from it.
+/// </summary>
+public sealed class Hosts : IAsyncLifetime
 {
     private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
-    private WebApplication? _server;
+    private WebApplication? _keyVault;
 
-    public string Uri { get; private set; } = string.Empty;
+    public string KeyVaultUri { get; private set; } = string.Empty;
+
+    public WebApplicationFactory<Program> Example { get; private set; } = null!;
 
     public async Task InitializeAsync()
     {
@@ -28,15 +37,20 @@ public sealed class KeyVaultFixture : IAsyncLifetime
 
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
-        Uri = $"https://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        KeyVaultUri = $"https://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}";
         listener.Stop();
-        _server = KeyVaultServer.Build(["--urls", Uri, "--SecretsFolder", _folder]);
-        await _server.StartAsync();
+        _keyVault = KeyVaultServer.Build(["--urls", KeyVaultUri, "--SecretsFolder", _folder]);
+        await _keyVault.StartAsync();
+        Example = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseSetting("episerver:KeyVaultUri", KeyVaultUri));
     }
 
     public async Task DisposeAsync()
     {
-        await _server!.DisposeAsync();
+        await Example.DisposeAsync();
+        await _keyVault!.DisposeAsync();
         Directory.Delete(_folder, true);
     }
 }
+
+[CollectionDefinition(nameof(Hosts))]
+public class HostsCollection : ICollectionFixture<Hosts>;
