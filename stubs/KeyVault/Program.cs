@@ -17,9 +17,12 @@ namespace KeyVault
             var app = WebApplication.Create(args);
             var folder = app.Configuration["SecretsFolder"]!;
             app.MapGet("/secrets/{name}/{version?}", (string name, HttpRequest request) =>
-                File.Exists(Path.Combine(folder, name))
-                    ? Results.Json(new { value = File.ReadAllText(Path.Combine(folder, name)).Trim(), id = $"https://{request.Host}/secrets/{name}" })
-                    : Results.NotFound());
+            {
+                var path = Path.Combine(folder, name);
+                return File.Exists(path)
+                    ? Results.Json(new { value = File.ReadAllText(path).Trim(), id = $"https://{request.Host}/secrets/{name}" })
+                    : Results.NotFound();
+            });
             return app;
         }
     }
