@@ -22,7 +22,7 @@ public class JobTests(Hosts hosts)
     private readonly HttpClient _client = hosts.Example.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
     [Fact]
-    public void J1_AddStructuredContentSupport_RegistersTheApisOnTheValidationScheme_AndTheDamCore()
+    public void AddStructuredContentSupport_RegistersTheApisOnTheValidationScheme_AndTheDamCore()
     {
         var services = hosts.Example.Services;
         var definitions = services.GetRequiredService<IOptions<ContentDefinitionsApiOptions>>().Value;
@@ -37,7 +37,7 @@ public class JobTests(Hosts hosts)
     }
 
     [Fact]
-    public async Task J2_MapDamAsset_GivesOneContentLinkAUrl_AndRefusesBadRequests()
+    public async Task MapDamAsset_GivesOneContentLinkAUrl_AndRefusesBadRequests()
     {
         async Task<HttpResponseMessage> Map(string assetUrl) =>
             await _client.PostAsJsonAsync(DAMAssetIdentityController.Route, new { assetUrl, title = "Logo", mimeType = "image/png" });
@@ -58,14 +58,14 @@ public class JobTests(Hosts hosts)
     }
 
     [Fact]
-    public async Task J3_APreviewRequest_SignsInByAValidAccessToken_AndGoesOnAnonymouslyWithAnInvalidOne()
+    public async Task APreviewRequest_SignsInByAValidAccessToken_AndGoesOnAnonymouslyWithAnInvalidOne()
     {
         Assert.Equal(HttpStatusCode.OK, (await _client.GetAsync($"/preview/content/1?access_token={await Token()}")).StatusCode);
         Assert.Contains("/Account/Login", (await _client.GetAsync("/preview/content/1?access_token=invalid")).Headers.Location!.ToString());
     }
 
     [Fact]
-    public async Task J4_ATokenRequest_PassesForContentItsUserMayEdit_AndTheCmsPolicyJudgesTheRest()
+    public async Task ATokenRequest_PassesForContentItsUserMayEdit_AndTheCmsPolicyJudgesTheRest()
     {
         var token = await Token();
 
@@ -75,7 +75,7 @@ public class JobTests(Hosts hosts)
     }
 
     [Fact]
-    public async Task J5_MediaUrls_CarryTheToken_InEditAndPreviewModeOnly()
+    public async Task MediaUrls_CarryTheToken_InEditAndPreviewModeOnly()
     {
         var token = await Token();
         async Task<string?> Url(string path) => (await _client.GetFromJsonAsync<JsonElement>(path)).GetProperty("url").GetString();
