@@ -29,7 +29,7 @@ internal class AssetsPreviewUrlHandler
         _contentLoader = contentLoader;
     }
 
-    public void Handle(UrlGeneratorEventArgs agrs)
+    public void Handle(UrlGeneratorEventArgs args)
     {
         StringValues? accessToken = _contextAccessor.HttpContext?.Request.Query["access_token"];
 
@@ -39,7 +39,7 @@ internal class AssetsPreviewUrlHandler
             return;
         }
 
-        ContentReference content = agrs.Context.ContentLink;
+        ContentReference content = args.Context.ContentLink;
 
         if (ContentReference.IsNullOrEmpty(content))
         {
@@ -63,7 +63,7 @@ internal class AssetsPreviewUrlHandler
                 return;
             }
 
-            NameValueCollection queryParameters = agrs.Context.Url.QueryCollection;
+            NameValueCollection queryParameters = args.Context.Url.QueryCollection;
 
             // NameValueCollection.Add keeps any existing access_token value and appends this one
             // under the same key.
