@@ -49,7 +49,7 @@ namespace EPiServer.Cms.WelcomeIntegration.StructuredContent.AssetIdentity.Contr
             }
 
             var damMetadata = new DAMMetadata(mapDAMAssetIdentityRequest.Title, MapAssetType(mapDAMAssetIdentityRequest.MimeType));
-            var damAssetIdentity = _damAssetIdentityResolver.Get(new Uri(mapDAMAssetIdentityRequest.AssetUrl!), JsonSerializer.Serialize(damMetadata), true);
+            var damAssetIdentity = _damAssetIdentityResolver.Get(new Uri(mapDAMAssetIdentityRequest.AssetUrl), JsonSerializer.Serialize(damMetadata), true);
 
             if (damAssetIdentity is null)
             {
@@ -57,10 +57,10 @@ namespace EPiServer.Cms.WelcomeIntegration.StructuredContent.AssetIdentity.Contr
                 return BadRequest(ModelState);
             }
 
-            return new JsonDataResult(new ExternalDAMAssetIdentity(damAssetIdentity!.DAMAssetUri.ToString(),
+            return new JsonDataResult(new ExternalDAMAssetIdentity(damAssetIdentity.DAMAssetUri.ToString(),
                 new ContentModelReference
                 {
-                    GuidValue = damAssetIdentity!.ContentGuid,
+                    GuidValue = damAssetIdentity.ContentGuid,
                     Id = damAssetIdentity.ContentLink.ID,
                     ProviderName = damAssetIdentity.ContentLink.ProviderName,
                     Url = damAssetIdentity.DAMAssetUri.ToString()
