@@ -27,7 +27,7 @@ public static class PreviewApplicationBuilder
         {
             if (context.Request.Query.ContainsKey("access_token"))
             {
-                var result = await context.AuthenticateAsync("OpenIddict.Validation.AspNetCore");
+                var result = await context.AuthenticateAsync(OpenIddict.Validation.AspNetCore.OpenIddictValidationAspNetCoreDefaults.AuthenticationScheme);
 
                 // A failed result, or one without a principal, leaves the request unchanged, and
                 // the pipeline still continues to the next middleware.
